@@ -9,7 +9,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace PoECompanionClient
 {
-    public class App : Application
+    public partial class App : Application
     {
         private static Mutex mutex;
         private static bool ownsMutex;

@@ -111,7 +111,7 @@ namespace PoECompanionClient
             }
         }
         
-        private double GetScaleFromResolution(string resolution)
+        public static double GetScaleFromResolution(string resolution)
         {
             return resolution?.ToLower() switch
             {
