@@ -74,10 +74,8 @@ namespace PoECompanionClient
                             if (existingRoot.TryGetProperty("itemAnalysisList", out JsonElement existingList) &&
                                 existingList.ValueKind == JsonValueKind.Array)
                             {
-                                int totalExisting = 0, keptCount = 0;
                                 foreach (JsonElement existingItem in existingList.EnumerateArray())
                                 {
-                                    totalExisting++;
                                     if (existingItem.TryGetProperty("itemName", out JsonElement nameElement) &&
                                         nameElement.ValueKind == JsonValueKind.String)
                                     {
@@ -91,7 +89,6 @@ namespace PoECompanionClient
                                                 existingItem.WriteTo(itemWriter);
                                                 itemWriter.Flush();
                                                 newItemsByName[itemName] = System.Text.Encoding.UTF8.GetString(itemStream.ToArray());
-                                                keptCount++;
                                             }
                                         }
                                     }
